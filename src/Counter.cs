@@ -120,8 +120,6 @@ public static class CounterLayout
     private static string Value(int v, bool ready = false) => ready ? v.ToString() : "--";
 }
 
-public readonly record struct CounterRect(float X, float Y, float W, float H);
-
 public sealed class CounterLifetime
 {
     public enum Page { Hidden, Playing, AwaitingResults, Results }

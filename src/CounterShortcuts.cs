@@ -3,6 +3,12 @@ using System;
 namespace InFalsusJudgementCounter
 {
     /// <summary>
+    /// Modifier flags of a chord, one bit each, stored in a byte.
+    /// </summary>
+    [Flags]
+    public enum CounterModifiers : byte { None = 0, Ctrl = 1, Alt = 2, Shift = 4 }
+
+    /// <summary>
     /// A main key plus Ctrl/Alt/Shift flags. Value equality is what keeps the two bindings distinct
     /// and detects a repeated chord.
     /// </summary>

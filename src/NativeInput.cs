@@ -1,5 +1,9 @@
 using System; using System.IO; using System.Reflection; using System.Runtime.InteropServices; using System.Text; using HarmonyLib; using Il2CppInterop.Runtime; using Il2CppInterop.Runtime.Runtime; using Il2CppInterop.Runtime.Startup; using Il2CppInterop.Runtime.Injection; using ifapp.Game.Input;
 namespace InFalsusJudgementCounter;
+/// <summary>
+/// The game's native input dispatch: the instance, the six managed parameters, then the method-info pointer.
+/// </summary>
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate void NativeDispatchCall(IntPtr owner,IntPtr pair,IntPtr inputEvent,IntPtr consumed,IntPtr modifiers,IntPtr mouse,IntPtr delta,IntPtr method);
 static class NativeInputBarrier {
  static IDetour? _detour; static NativeInputDispatch? _dispatch;
  /// <summary>
