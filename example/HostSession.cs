@@ -135,10 +135,11 @@ public sealed class HostSession
         GameDirector.Input($"key {KeyName(key)} {(down ? "down" : "up")}");
     }
 
-    /// <summary>Modifiers go down first, then the main key; all are released together.</summary>
+    /// <summary>After an idle frame, modifiers go down first, then the main key; all are released together.</summary>
     static void Chord(string chord)
     {
         var keys = chord.Split('+').Select(k => Key(k.Trim())).ToArray();
+        Frames(1);
         if (keys.Length > 1) { foreach (var k in keys[..^1]) Press(k, true); Frames(1); }
         Press(keys[^1], true); Frames(1);
         foreach (var k in keys) Press(k, false);
