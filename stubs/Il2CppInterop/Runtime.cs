@@ -121,7 +121,6 @@ namespace Il2CppInterop.Runtime.Runtime
     public struct Il2CppMethodInfo
     {
         public IntPtr methodPointer;
-        public IntPtr klass;
         public byte parameters_count;
     }
 

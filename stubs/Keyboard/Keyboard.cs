@@ -10,14 +10,12 @@ public static class Keyboard
     /// <summary>Virtual-key codes of the names the host types, besides those CounterChord.Name gives.</summary>
     public static readonly System.Collections.Generic.Dictionary<string, int> Extra = new(System.StringComparer.OrdinalIgnoreCase)
     {
-        ["Shift"] = 16, ["Ctrl"] = 17, ["Alt"] = 18, ["Esc"] = 27, ["PrintScreen"] = 44, ["Win"] = 91, ["Mouse"] = 1,
+        ["Shift"] = 16, ["Ctrl"] = 17, ["Alt"] = 18, ["Esc"] = 27, ["PrintScreen"] = 44, ["Win"] = 91,
     };
 
     static readonly bool[] Held = new bool[256];
 
     public static void Set(int key, bool down) { Held[key] = down; SetKeyDown(key, down ? 1 : 0); }
-
-    public static bool IsDown(int key) => Held[key];
 
     public static void ReleaseAll() { for (var key = 0; key < 256; key++) if (Held[key]) Set(key, false); }
 }

@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine;
 
 /// <summary>One IMGUI draw: a label (Text set) or an image filled with Texture, tinted by Color.</summary>
-public readonly record struct Drawn(Rect Rect, Color Color, int Depth, string? Text, int FontSize, TextAnchor Alignment, Texture2D? Texture);
+public readonly record struct Drawn(Rect Rect, Color Color, string? Text, int FontSize, Texture2D? Texture);
 
 public static class Engine
 {

@@ -49,14 +49,14 @@ public sealed class GUIStyle
     public TextAnchor alignment { get; set; }
 
     public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        => Engine.Record(new Drawn(position, GUI.color, GUI.depth, null, 0, alignment, normal.background));
+        => Engine.Record(new Drawn(position, GUI.color, null, 0, normal.background));
 }
 
 public static class GUI
 {
     public static int depth { get; set; }
     public static Color color { get; set; } = Color.white;
-    public static void Label(Rect position, string text, GUIStyle style) => Engine.Record(new Drawn(position, GUI.color, depth, text, style.fontSize, style.alignment, null));
+    public static void Label(Rect position, string text, GUIStyle style) => Engine.Record(new Drawn(position, GUI.color, text, style.fontSize, null));
 }
 
 public struct Rect
@@ -105,7 +105,6 @@ public sealed class Texture2D : Texture
 
 public sealed class Font : Object
 {
-    public string[] Names { get; private set; } = Array.Empty<string>();
-    public int Size { get; private set; }
-    public static void Internal_CreateDynamicFont(Font font, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray names, int size) { font.Names = names.Values; font.Size = size; }
+    /// <summary>No glyphs are rendered, so the font keeps nothing.</summary>
+    public static void Internal_CreateDynamicFont(Font font, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray names, int size) { }
 }
