@@ -104,8 +104,8 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppStringArray
     {
-        public Il2CppStringArray(string[] values) { Values = values; }
-        public string[] Values { get; }
+        /// <summary>Only the font stand-in takes one, and it renders nothing.</summary>
+        public Il2CppStringArray(string[] values) { }
     }
 }
 
