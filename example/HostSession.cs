@@ -24,8 +24,6 @@ public sealed class HostSession
 
     HostSession(TextWriter output) { _output = output; }
 
-    public Plugin Plugin { get; private set; } = null!;
-
     /// <summary>Sets the config folder, creates and loads the plug-in, then starts the game.</summary>
     public static HostSession Load(string configFolder, TextWriter output)
     {
@@ -34,8 +32,7 @@ public sealed class HostSession
         Engine.Logged += session.Write;
         GameDirector.Printed += line => session.Write("game: " + line);
         Paths.ConfigPath = configFolder;
-        session.Plugin = new Plugin();
-        session.Plugin.Load();
+        new Plugin().Load();
         GameDirector.Start();
         return session;
     }
@@ -66,6 +63,7 @@ public sealed class HostSession
 
     static float Number(string text) => float.Parse(text, Invariant);
 
+    /// <summary>Scene commands run two frames, so a key typed next is not pressed in the frame a scene changes.</summary>
     void Command(string name, string[] a)
     {
         switch (name)
@@ -96,7 +94,6 @@ public sealed class HostSession
         }
     }
 
-    /// <summary>Scene commands run two frames, so a key typed next is not pressed in the frame a scene changes.</summary>
     static void Frames(int count) { for (var i = 0; i < count; i++) Engine.Frame(); }
 
     /// <summary>Lets real time pass, a frame about every 16 ms, for the plug-in's timers.</summary>

@@ -28,7 +28,7 @@ namespace ifapp.Game.Input
 
         public void Queue(string description) => _queue.Enqueue(description);
 
-        /// <summary>Dispatches the queued events; an event whose consumed byte is set was taken before the game.</summary>
+        /// <summary>Dispatches each queued event through the method's native entry, wherever that entry now leads.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update() => Dispatch();
 
