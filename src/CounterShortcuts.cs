@@ -43,10 +43,10 @@ namespace InFalsusJudgementCounter
             _ => ""
         };
         /// <summary>
-        /// A chord is rejected if it has an unnamed key, key 123, or any modifier flag outside the
-        /// low three bits, or if it matches one of the listed Alt, Ctrl or Ctrl+Alt combinations.
+        /// A chord is rejected if it has an unnamed key, key 123, or any modifier flag other than
+        /// Ctrl, Alt and Shift, or if it matches one of the listed Alt, Ctrl or Ctrl+Alt combinations.
         /// </summary>
-        public bool Allowed => Name(Key).Length > 0 && Key != 123 && (((byte)Modifiers) & ~(byte)7) == 0 &&
+        public bool Allowed => Name(Key).Length > 0 && Key != 123 && (Modifiers & ~(CounterModifiers.Ctrl | CounterModifiers.Alt | CounterModifiers.Shift)) == 0 &&
             (!Modifiers.HasFlag(CounterModifiers.Alt) || (Key != 115 && Key != 9 && Key != 27 && Key != 32)) &&
             (!Modifiers.HasFlag(CounterModifiers.Ctrl) || Key != 27) &&
             (Key != 46 || (Modifiers & (CounterModifiers.Ctrl | CounterModifiers.Alt)) != (CounterModifiers.Ctrl | CounterModifiers.Alt));
@@ -82,7 +82,7 @@ namespace InFalsusJudgementCounter
     {
         private readonly Func<int, bool> _read;
         private readonly Func<CounterChord[], bool>? _save;
-        private readonly CounterChord[] _bindings = { new(115), new(115, CounterModifiers.Shift) };
+        private readonly CounterChord[] _bindings = { Default(0), Default(1) };
         /// <summary>
         /// Key states for this poll and the previous one. A press counts only on a false-to-true
         /// edge.
@@ -134,7 +134,7 @@ namespace InFalsusJudgementCounter
             if (!Save(next)) { Message = "保存失败，原绑定保留。"; return false; }
             Array.Copy(next, _bindings, 2); Cancel(); Message = "已恢复 F4 / Shift+F4。"; return true;
         }
-        private CounterModifiers Mods => (CounterModifiers)((_keys[17] ? 1 : 0) | (_keys[18] ? 2 : 0) | (_keys[16] ? (byte)CounterModifiers.Shift : (byte)CounterModifiers.None));
+        private CounterModifiers Mods => (_keys[17] ? CounterModifiers.Ctrl : CounterModifiers.None) | (_keys[18] ? CounterModifiers.Alt : CounterModifiers.None) | (_keys[16] ? CounterModifiers.Shift : CounterModifiers.None);
         public int Poll(bool focused, bool editable, bool panelOpen) {
             CloseRequested = false;
             if (!focused) { Cancel(); _focused = false; return -1; }
