@@ -276,7 +276,6 @@ public sealed class CounterBehaviour : MonoBehaviour {
 
     public void OnGUI() {
         try {
-            CounterViewport? frame = default;
             // A more negative depth draws on top, so the open panel sits above the counter.
             GUI.depth = _settingsView.Open ? -31000 : -9000;
             // Exits early when there is nothing to draw, but a pending notice still gets drawn.
@@ -290,22 +289,22 @@ public sealed class CounterBehaviour : MonoBehaviour {
             if (_settingsView.Open) {
                 if (!CanEdit(scene)) { _settingsView.Close(); return; }
                 var before = Plugin.Options;
-                var edited = _settingsView.Draw(before, _capture.Counts, _reference, out bool keepHidden);
+                var edited = _settingsView.Draw(before, _capture.Counts, _reference, out bool released);
                 // Edits are applied at once and saved after a 0.5 second debounce, so dragging a
                 // value does not write the config every frame.
                 if (edited != before) { Plugin.Apply(edited); _savePending = true;
                     _saveAt = _clock.Elapsed.TotalSeconds + 0.5; }
                 // A zero save time makes Update save on its next frame.
-                if (keepHidden && _savePending) _saveAt = 0; return;
+                if (released && _savePending) _saveAt = 0; return;
             }
             if (_clock.Elapsed.TotalSeconds < _noticeUntil) _view.DrawPlan(new[] {
                 new CounterInk(Screen.width * 0.30f, Screen.height * 0.22f,
-                    Screen.width * 0.65f, 32, 0xD5E9F1FF, _notice, 20) }, frame);
+                    Screen.width * 0.65f, 32, 0xD5E9F1FF, _notice, 20) });
             if (!_life.Visible || !Plugin.Enabled.Value || _manualHidden) return;
             if (Plugin.HideDuringIntroAndResults.Value &&
                 (_life.Current != CounterLifetime.Page.Playing || _intro.Waiting(scene))) return;
             _view.Draw(_capture.Counts, _capture.Ready, Plugin.Scale.Value, Plugin.PositionX.Value,
-                Plugin.PositionY.Value, Plugin.Horizontal.Value, frame, Plugin.BreakOnRight.Value,
+                Plugin.PositionY.Value, Plugin.Horizontal.Value, preview: null, Plugin.BreakOnRight.Value,
                 Plugin.WidthScale.Value, Plugin.HeightScale.Value);
         }
         catch (Exception ex) { Report(ex); }
