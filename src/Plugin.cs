@@ -42,7 +42,7 @@ public sealed class Plugin : BasePlugin {
    harmony.Patch(capture,prefix:new HarmonyMethod(typeof(CounterBehaviour),nameof(CounterBehaviour.ScreenshotBegin)),postfix:new HarmonyMethod(typeof(CounterBehaviour),nameof(CounterBehaviour.ScreenshotStep)),finalizer:new HarmonyMethod(typeof(CounterBehaviour),nameof(CounterBehaviour.ScreenshotFailed))); harmony.Patch(typeof(ScreenshotContainer).GetMethod("OnDestroy"),prefix:new HarmonyMethod(typeof(CounterBehaviour),nameof(CounterBehaviour.ScreenshotEnd))); } catch(Exception ex) { Log.LogWarning("Official screenshot integration unavailable: "+ex.Message); }
   // Priority.First places this prefix ahead of other prefixes on InputManager.Update. Any failure
   // here leaves InputBlockReady false, and the counter still loads without input blocking.
-  try { var inputType=typeof(InputManager); harmony.Patch(inputType.GetMethod(nameof(InputManager.Update)),prefix:new HarmonyMethod(typeof(CounterBehaviour),nameof(CounterBehaviour.BeforeNativeInput)){priority=Priority.First}); NativeInputBarrier.Install(); InputBlockReady=true; }
+  try { harmony.Patch(typeof(InputManager).GetMethod(nameof(InputManager.Update)),prefix:new HarmonyMethod(typeof(CounterBehaviour),nameof(CounterBehaviour.BeforeNativeInput)){priority=Priority.First}); NativeInputBarrier.Install(); InputBlockReady=true; }
   catch(Exception ex) { InputBlockReady=false; Log.LogError("Settings input barrier unavailable: "+ex); }
   AddComponent<CounterBehaviour>();
   Log.LogInfo("In Falsus Judgement Counter 1.0.2 loaded. Settings: "+PanelKey.Value+"; Visibility: "+VisibilityKey.Value+".");
