@@ -155,8 +155,8 @@ public sealed class CounterEditor
         CounterOptions next = options.Normalize();
         // Overlay tests use preview-mapped coordinates, while panel tests keep raw screen
         // coordinates.
-        float outputX = preview is { } viewport ? viewport.OutputX(x) : x;
-        float outputY = preview is { } view ? view.OutputY(y) : y;
+        float outputX = preview?.OutputX(x) ?? x;
+        float outputY = preview?.OutputY(y) ?? y;
         // A capture starts only on a press while nothing is held, so the first target keeps the
         // pointer until release.
         if (down && Captured == 0)
@@ -171,12 +171,12 @@ public sealed class CounterEditor
             // The overlay can be grabbed only outside the panel and, when a preview exists, inside
             // the preview area.
             if (Captured == 0 && !panel.Bounds.Contains(x, y) &&
-                (preview is not { } previewValue || previewValue.Rect.Contains(x, y)) &&
+                (preview?.Rect.Contains(x, y) ?? true) &&
                 overlay.Contains(outputX, outputY))
             {
                 // The grip is 16 screen pixels, converted to output units. At Zoom 0.5 it covers
                 // 32 units.
-                float grip = 16 / (preview is { } previewScale ? previewScale.Zoom : 1);
+                float grip = 16 / (preview?.Zoom ?? 1);
                 if (outputX >= overlay.X + overlay.W - grip && outputY >= overlay.Y + overlay.H - grip)
                 {
                     // Start values are saved so each event resizes from the press point rather
