@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace InFalsusJudgementCounter;
 
@@ -21,7 +22,7 @@ public static class CounterLayout
         return new((screenWidth - width * scale) * o.X, (screenHeight - height * scale) * o.Y, width * scale, height * scale);
     }
 
-    public static System.Collections.Generic.List<CounterInk> Create(JudgementCounts n, int screenWidth, int screenHeight, float scale, float anchorX, float anchorY, bool ready, bool horizontal = false, bool breakOnRight = false, float widthScale = 1f, float heightScale = 1f)
+    public static List<CounterInk> Create(JudgementCounts n, int screenWidth, int screenHeight, float scale, float anchorX, float anchorY, bool ready, bool horizontal = false, bool breakOnRight = false, float widthScale = 1f, float heightScale = 1f)
     {
         var options = new CounterOptions(true, horizontal, anchorX, anchorY, scale, false, true) { WidthScale = widthScale, HeightScale = heightScale }.Normalize();
         var oldBounds = Bounds(screenWidth, screenHeight, options with { WidthScale = 1f, HeightScale = 1f });
@@ -48,7 +49,7 @@ public static class CounterLayout
         return items;
     }
 
-    private static System.Collections.Generic.List<CounterInk> CreateBase(JudgementCounts n, int screenWidth, int screenHeight, float scale, float anchorX, float anchorY, bool ready, bool horizontal = false, bool breakOnRight = false)
+    private static List<CounterInk> CreateBase(JudgementCounts n, int screenWidth, int screenHeight, float scale, float anchorX, float anchorY, bool ready, bool horizontal = false, bool breakOnRight = false)
     {
         if (horizontal)
             return Horizontal(n, screenWidth, screenHeight, new CounterOptions(true, true, anchorX, anchorY, scale, true, true), ready, breakOnRight);
@@ -60,7 +61,7 @@ public static class CounterLayout
         var s = Math.Min(scale * Math.Clamp(screenHeight / 1080f, 0.5f, 2f), fit);
         var x = (screenWidth - Width * s) * (float.IsFinite(anchorX) ? Math.Clamp(anchorX, 0f, 1f) : 0.02f);
         var y = (screenHeight - Height * s) * (float.IsFinite(anchorY) ? Math.Clamp(anchorY, 0f, 1f) : 0.35f);
-        var p = new System.Collections.Generic.List<CounterInk>(38);
+        var p = new List<CounterInk>(38);
         void Panel(float a, float b, float w, float h, uint c) => p.Add(new CounterInk(x + a * s, y + b * s, w * s, h * s, c));
         void Text(float a, float b, float w, float h, string text, uint c, int size = 16, bool right = false) => p.Add(new CounterInk(x + a * s, y + b * s, w * s, h * s, c, text, Math.Max(8, (int)Math.Round(size * s)), right));
         void Row(float top, string name, int value, uint color, bool centre = false)
@@ -88,11 +89,11 @@ public static class CounterLayout
         return p;
     }
 
-    private static System.Collections.Generic.List<CounterInk> Horizontal(JudgementCounts n, int width, int height, CounterOptions o, bool ready, bool breakOnRight)
+    private static List<CounterInk> Horizontal(JudgementCounts n, int width, int height, CounterOptions o, bool ready, bool breakOnRight)
     {
         var b = Bounds(width, height, o);
         var s = b.W / 568f;
-        var p = new System.Collections.Generic.List<CounterInk>(40);
+        var p = new List<CounterInk>(40);
         void Panel(float x, float y, float w, float h, uint c) => p.Add(new(b.X + x * s, b.Y + y * s, w * s, h * s, c));
         void Text(float x, float y, float w, float h, string text, uint c, int size = 16, bool right = false) => p.Add(new(b.X + x * s, b.Y + y * s, w * s, h * s, c, text, Math.Max(8, (int)Math.Round(size * s)), right));
         Panel(0, 0, 568, 120, 118562280u); Panel(0, 0, 568, 1, 1147762892u); Panel(0, 0, 62, 2, 2296244991u); Panel(0, 119, 568, 1, 1147762892u);

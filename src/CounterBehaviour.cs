@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using BepInEx;
 using BepInEx.Logging;
+using Il2CppInterop.Runtime.Attributes;
 using UnityEngine;
 using ifapp.Game;
 using ifapp.Game.Data;
@@ -48,22 +50,22 @@ public sealed class CounterBehaviour : MonoBehaviour {
         _shortcuts = new CounterShortcuts(_readKeys, Plugin.SaveBindings);
         _shortcuts.Load(Plugin.PanelKey.Value, Plugin.VisibilityKey.Value);
         _settingsView.Shortcuts = _shortcuts;
-        var custom = System.IO.Path.Combine(Paths.ConfigPath, "InFalsusJudgementCounter",
+        var custom = Path.Combine(Paths.ConfigPath, "InFalsusJudgementCounter",
             "custom-preview.png");
-        var bundled = System.IO.Path.Combine(
-            System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location),
+        var bundled = Path.Combine(
+            Path.GetDirectoryName(typeof(Plugin).Assembly.Location),
             "InFalsusJudgementCounter-preview.png");
         _reference = new ReferenceBackground(custom, bundled);
         _reference.Load();
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private static bool Down(int key) {
+    [HideFromIl2Cpp] private static bool Down(int key) {
         // The high bit of GetAsyncKeyState means the key is down right now; the low bit (pressed
         // since the last call) is ignored.
         return (GetAsyncKeyState(key) & 0x8000) != 0;
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private void NewRun(GameScene scene) {
+    [HideFromIl2Cpp] private void NewRun(GameScene scene) {
         _selection = null;
         _inputGate.Reset();
         _intro.Reset();
@@ -73,7 +75,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
         _settingsView.Close();
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private void Clear() {
+    [HideFromIl2Cpp] private void Clear() {
         _life.Clear();
         _intro.Reset();
         _capture.Reset();
@@ -81,7 +83,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
         _settingsView.Close();
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private void ObserveGame(GameScene scene) {
+    [HideFromIl2Cpp] private void ObserveGame(GameScene scene) {
         if (scene?.isActiveAndEnabled != true) return;
         // A true result means the lifetime saw a different or restarted run, so per-run state is
         // dropped the same way as on entry.
@@ -94,12 +96,12 @@ public sealed class CounterBehaviour : MonoBehaviour {
     }
 
     // This patch makes a newly started run visible and clears old capture data.
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void SceneEntered(GameScene __instance) {
+    [HideFromIl2Cpp] public static void SceneEntered(GameScene __instance) {
         _instance?.NewRun(__instance);
     }
 
     // The result-screen transition keeps results visible; other scene exits clear the counter.
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void SceneLeaving(GameScene __instance) {
+    [HideFromIl2Cpp] public static void SceneLeaving(GameScene __instance) {
         var counter = _instance; if (counter == null) return;
         counter._settingsView.Close();
         // A state value of 4 or more counts as reaching the result transition, which keeps the
@@ -108,7 +110,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
         if (!counter._life.Visible) counter._capture.Reset();
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void ResultsObserved(ResultsScene __instance) {
+    [HideFromIl2Cpp] public static void ResultsObserved(ResultsScene __instance) {
         var counter = _instance; if (counter == null || __instance?.isActiveAndEnabled != true) return;
         counter._life.ObserveResults(__instance.Pointer.ToInt64());
         // Results are only adopted when the lifetime confirms this exact scene as the owner, so a
@@ -118,12 +120,12 @@ public sealed class CounterBehaviour : MonoBehaviour {
         }
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void ResultsLeaving(ResultsScene __instance) {
+    [HideFromIl2Cpp] public static void ResultsLeaving(ResultsScene __instance) {
         var counter = _instance;
         if (counter != null && counter._life.CloseResults(__instance.Pointer.ToInt64())) counter.Clear();
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void SelectionObserved(SongSelectScene __instance) {
+    [HideFromIl2Cpp] public static void SelectionObserved(SongSelectScene __instance) {
         var counter = _instance; if (counter == null || __instance?.isActiveAndEnabled != true) return;
         var scene = GameScene._xn;
         // Selection only takes over when no gameplay below state 4 is active, so a song select
@@ -135,19 +137,19 @@ public sealed class CounterBehaviour : MonoBehaviour {
         }
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void SelectionLeaving(SongSelectScene __instance) {
+    [HideFromIl2Cpp] public static void SelectionLeaving(SongSelectScene __instance) {
         var counter = _instance; if (counter == null || counter._selection?.Pointer != __instance.Pointer) return;
         counter._selection = null; counter._settingsView.Close(); counter._inputGate.Reset();
     }
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void ScreenshotBegin() { if (_instance != null) _instance._officialCapture = true; }
+    [HideFromIl2Cpp] public static void ScreenshotBegin() { if (_instance != null) _instance._officialCapture = true; }
     /// <summary>
     /// A false step result means the capture routine finished, so the hide flag is lifted.
     /// </summary>
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void ScreenshotStep(bool __result) { if (!__result) ScreenshotEnd(); }
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void ScreenshotEnd() { if (_instance != null) _instance._officialCapture = false; }
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void ScreenshotFailed(Exception __exception) { if (__exception != null) ScreenshotEnd(); }
+    [HideFromIl2Cpp] public static void ScreenshotStep(bool __result) { if (!__result) ScreenshotEnd(); }
+    [HideFromIl2Cpp] public static void ScreenshotEnd() { if (_instance != null) _instance._officialCapture = false; }
+    [HideFromIl2Cpp] public static void ScreenshotFailed(Exception __exception) { if (__exception != null) ScreenshotEnd(); }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private void Report(Exception ex) {
+    [HideFromIl2Cpp] private void Report(Exception ex) {
         // Warnings are rate-limited to one per 5 seconds so a per-frame failure cannot flood the
         // log.
         if (_clock.Elapsed.TotalSeconds < _nextError) return;
@@ -155,7 +157,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
         Plugin.Logger.LogWarning("Counter observation skipped: " + ex);
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void JudgementsObserved(_VD __instance) {
+    [HideFromIl2Cpp] public static void JudgementsObserved(_VD __instance) {
         var counter = _instance;
         if (counter == null || __instance == null ||
             counter._clock.Elapsed.TotalSeconds < counter._nextCaptureAttempt) return;
@@ -176,14 +178,14 @@ public sealed class CounterBehaviour : MonoBehaviour {
         }
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private void ObserveScreenshotKeys() {
+    [HideFromIl2Cpp] private void ObserveScreenshotKeys() {
         // Virtual keys 0x7B and 0x2C trigger a 1.5 second hide window.
         if (Plugin.HideOnScreenshot.Value && Application.isFocused &&
             (Down(0x7B) || Down(0x2C)))
             _hideUntil = _clock.Elapsed.TotalSeconds + 1.5;
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private bool CanEdit(GameScene scene) {
+    [HideFromIl2Cpp] private bool CanEdit(GameScene scene) {
         // Editing is allowed in song select with no active run below state 4, in a paused oA run,
         // or on the owned results screen.
         return ((_selection?.isActiveAndEnabled ?? false)
@@ -193,13 +195,13 @@ public sealed class CounterBehaviour : MonoBehaviour {
             || (_life.InResults && (_results?.isActiveAndEnabled ?? false));
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private bool AnyInputHeld() {
+    [HideFromIl2Cpp] private bool AnyInputHeld() {
         // Scans every virtual key from 1 to 255; any key still down keeps the gate draining.
         for (int key = 1; key < 256; key++) if (_readKeys(key)) return true;
         return false;
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] private void PrepareUiInput() {
+    [HideFromIl2Cpp] private void PrepareUiInput() {
         int frame = Time.frameCount;
         // Both Update and the native input hook call this, so it polls at most once per frame to
         // avoid toggling twice.
@@ -226,7 +228,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
             _clock.Elapsed.TotalSeconds, frame);
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void BeforeNativeInput() {
+    [HideFromIl2Cpp] public static void BeforeNativeInput() {
         var counter = _instance; if (counter == null) return;
         try { counter.PrepareUiInput(); }
         catch (Exception ex) {
@@ -234,7 +236,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
         }
     }
 
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static void InputBarrierFailed(Exception error) {
+    [HideFromIl2Cpp] public static void InputBarrierFailed(Exception error) {
         Plugin.InputBlockReady = false;
         var counter = _instance;
         if (counter != null) { counter._settingsView.Close(); counter._inputGate.Reset(); }
@@ -245,7 +247,7 @@ public sealed class CounterBehaviour : MonoBehaviour {
     /// Returns false to suppress the game's input dispatch; any error returns true so the game
     /// never loses input because of the counter.
     /// </summary>
-    [Il2CppInterop.Runtime.Attributes.HideFromIl2Cpp] public static bool AllowNativeDispatch() {
+    [HideFromIl2Cpp] public static bool AllowNativeDispatch() {
         var counter = _instance;
         if (counter == null) return true;
         try {

@@ -2,7 +2,9 @@ using _K;
 using ifapp.Game;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using System;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace InFalsusJudgementCounter;
 
@@ -32,7 +34,7 @@ public sealed class CounterCapture {
             IL2CPP.il2cpp_array_element_size(arrayClass) != 40
             || Unsafe.SizeOf<JudgementRecord>() != 40 ||
             RuntimeHelpers.IsReferenceOrContainsReferences<_cH>()) {
-            throw new System.InvalidOperationException("Unsupported native judgement layout; counter disabled for this read.");
+            throw new InvalidOperationException("Unsupported native judgement layout; counter disabled for this read.");
         }
         var items = new Il2CppStructArray<_cH>(pointer);
         try {
@@ -41,17 +43,17 @@ public sealed class CounterCapture {
             // Checks that index..index+count lies inside both the used length and the array before
             // slicing the raw memory.
             if (index < 0 || count < 0 || count > MaximumRecords || count > used || index > items.Length - count)
-                throw new System.InvalidOperationException("Invalid judgement buffer range.");
-            var span = (System.Span<_cH>)items;
+                throw new InvalidOperationException("Invalid judgement buffer range.");
+            var span = (Span<_cH>)items;
             if (span.IsEmpty) { Counts = default; Ready = true; return; }
-            var records = System.Runtime.InteropServices.MemoryMarshal
+            var records = MemoryMarshal
                 .CreateReadOnlySpan<JudgementRecord>(
                     ref Unsafe.As<_cH, JudgementRecord>(
-                        ref System.Runtime.InteropServices.MemoryMarshal.GetReference(span)),
+                        ref MemoryMarshal.GetReference(span)),
                     span.Length);
             Counts = JudgementCounts.Read(records.Slice(index, count));
             Ready = true;
         }
-        finally { System.GC.KeepAlive(items); System.GC.KeepAlive(array); System.GC.KeepAlive(player); }
+        finally { GC.KeepAlive(items); GC.KeepAlive(array); GC.KeepAlive(player); }
     }
 }

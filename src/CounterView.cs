@@ -33,7 +33,7 @@ namespace InFalsusJudgementCounter
             DrawPlan(_plan, preview);
         }
 
-        public void DrawPlan(System.Collections.Generic.IReadOnlyList<CounterInk> plan, CounterViewport? preview = null) {
+        public void DrawPlan(IReadOnlyList<CounterInk> plan, CounterViewport? preview = null) {
             if (Event.current == null || Event.current.type != EventType.Repaint) return;
             // The font and style are built on first draw, and again after Dispose clears them. The
             // names form a fallback list at size 20.
