@@ -18,7 +18,7 @@ public sealed class GameIntroObserver
         var state = (int)scene._lN;
         // A new scene instance clears the latch, so every scene gets its own intro.
         if (_scenePointer != scene.Pointer) { _scenePointer = scene.Pointer; _finished = false; }
-        if (state != 3) {
+        if (scene._lN != GameScene._nB.oA) {
             // States 0 to 2 mean the scene is restarting, so the intro is waited for again. Other
             // values keep the latch.
             if (state is >= 0 and < 3) _finished = false;
